@@ -16,11 +16,13 @@ namespace ProValAPI
         private bool disposedValue = false;
         protected bool doingShutdown;
 
-        public string SysDir => ws.Call("SYSDIR");
+        public string SysDir => (string)ws.Call("SYSDIR");
 
-        public string ProVer => ws.Exec("PROVER");
+        public string UserDir => (string)ws.Call("USERDIR");
 
-        public string APLVer => ws.SysCall("SYSVER");
+        public string ProVer => (string)ws.Exec("PROVER");
+
+        public string APLVer => (string)ws.SysCall("SYSVER");
 
         protected PVAPI()
         {
@@ -66,7 +68,7 @@ namespace ProValAPI
 
         public int Add(int x, int y)
         {
-            return ws.Exec(x.ToString() + " + " + y.ToString());
+            return (int)ws.Exec(x.ToString() + " + " + y.ToString());
         }
 
         bool DebugMode()
@@ -189,7 +191,7 @@ namespace ProValAPI
             // Write this if we succeed.
             object ah;
             // These lines are reached only if the load did not throw.
-            LogEvent.Log("WSID: " + (ah = ws.SysVariable["WSID"]));
+            LogEvent.Log("WSID: " + (ah = ws.get_SysVariable("WSID")));
 
             ah = ws.Exec("PROVER");
             LogEvent.Log("PROVER: " + ah);
