@@ -11,7 +11,6 @@ namespace APLW
 /// </summary>
 [ComImport]
 [Guid("E6B0CE09-EE5A-4416-9DD6-9A453BBBF7E2")]
-[TypeIdentifier]
 public interface IWSEngine
 {
     [DispId(3)]
@@ -31,7 +30,6 @@ public interface IWSEngine
 /// </summary>
 [ComImport]
 [Guid("FD28331A-B1E8-41F9-9156-3D9A27A8741D")]
-[TypeIdentifier]
 public interface IWSEngine2 : IWSEngine
 {
     [DispId(3)]
@@ -47,7 +45,6 @@ public interface IWSEngine2 : IWSEngine
 
 [ComImport]
 [Guid("BC6718E1-EBD3-45D3-8150-F78832FD7723")]
-[TypeIdentifier]
 public interface IWSEngine3 : IWSEngine2
 {
     /// <summary>

@@ -30,7 +30,8 @@ namespace ProValAPI
             {
                 doingShutdown = false;
 
-                Type t = Type.GetTypeFromCLSID(new Guid("0C2A87CF-1509-4000-B344-7BA9EACF123A"));
+                // An engine class deployed beside ProValAPI.dll is used, else the registered COM engine.
+                Type t = Type.GetType("APLW.WSEngineClass, APLW") ?? Type.GetTypeFromCLSID(new Guid("0C2A87CF-1509-4000-B344-7BA9EACF123A"));
                 ws = (WSEngine)Activator.CreateInstance(t);
 
                 // Debug must be read before any of the logging below, which depends on it.
