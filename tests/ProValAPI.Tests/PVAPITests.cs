@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using APLW;
+using Microsoft.VisualBasic;
 using Xunit;
 
 // The tests share aplw.ini beside APLW.dll and the day's log, so they run one at a time.
@@ -86,10 +87,10 @@ namespace ProValAPI.Tests
         }
 
         [Fact]
-        public void Facts_ComeFromTheEngine()
+        public void Facts_ComeFromTheEngineOfAPVAPI32CreatedByItsProgId()
         {
             var engine = new WSEngineClass();
-            using (var api = new PVAPI32())
+            using (dynamic api = Interaction.CreateObject("PVAPI32"))
             {
                 Assert.Equal(SysDir, api.SysDir);
                 Assert.Equal(Directory.GetCurrentDirectory(), api.UserDir);
