@@ -1,7 +1,6 @@
 // A stand-in for the APL WS engine (COM class 0C2A87CF-1509-4000-B344-7BA9EACF123A), which is not
 // rebuilt here: it answers what PVAPI asks of the engine and computes each answer from what it is
 // given. Anything else it is asked is a COMException, the way the engine reports an APL error.
-using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
