@@ -313,7 +313,9 @@ namespace ProValAPI
                     if (debug)
                     LogEvent.Log("Error: " + ex.ToString());
 
-                    throw;
+                    // The finalizer's call must not throw: that would end the process.
+                    if (disposing)
+                        throw;
                 }
 
                 // This is reached only when no exception escaped. After a rethrow, the flag stays

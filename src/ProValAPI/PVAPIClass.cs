@@ -23,12 +23,14 @@ namespace ProValAPI
 
         public static void Log(String logTest)
         {
-            // The folder path is built and created once per process; later calls reuse it.
+            // The folder path is built and created before it is shared, so no call sees it half
+            // built; later calls reuse it.
             if(FOLDER==null)
             {
-                FOLDER = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-                FOLDER += @"\WinTech\PVAPI\Log\";
-                System.IO.Directory.CreateDirectory(FOLDER);
+                var folder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
+                folder += @"\WinTech\PVAPI\Log\";
+                System.IO.Directory.CreateDirectory(folder);
+                FOLDER = folder;
             }
             var stamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
             var fileName = DateTime.Today.ToString("yyyyMMdd");

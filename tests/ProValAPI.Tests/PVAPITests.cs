@@ -16,8 +16,15 @@ namespace ProValAPI.Tests
     /// </summary>
     class Probe : PVAPI
     {
-        public WSEngine Engine => ws;
+        public WSEngine Engine { get => ws; set => ws = value; }
         public bool DoingShutdown { set => doingShutdown = value; }
+        public void DisposeAsTheFinalizerDoes() => Dispose(false);
+    }
+
+    /// <summary>An engine that is gone: hiding it fails.</summary>
+    class GoneEngine : WSEngineClass, WSEngine
+    {
+        public new int Visible { get => 0; set => throw new COMException("The engine is gone."); }
     }
 
     public class PVAPITests : IDisposable
@@ -208,6 +215,19 @@ namespace ProValAPI.Tests
 
             api.Dispose();
             Assert.Equal(log, Logged());
+        }
+
+        [Fact]
+        public void Dispose_FromTheFinalizerLogsAFailureOfAGoneEngineAndThrowsNothing()
+        {
+            SetIni("DEBUG=1");
+            var api = new Probe { Engine = new GoneEngine() };
+            api.DisposeAsTheFinalizerDoes();
+            Assert.Null(api.Engine);
+            Assert.Contains("Error: System.Runtime.InteropServices.COMException", Logged());
+
+            // Dispose() itself still throws the failure.
+            Assert.Throws<COMException>(() => new Probe { Engine = new GoneEngine() }.Dispose());
         }
 
         [Fact]
