@@ -167,7 +167,7 @@ namespace ProValAPI
         public void ChangeWorkspace(string workspace)
         {
             //Extracts the DIR out of the workspace.
-            string wsc = Path.GetDirectoryName(workspace);
+            string wsDir = Path.GetDirectoryName(workspace);
 
             // Files must be untied before the working directory changes and the new workspace is
             // loaded.
@@ -181,21 +181,19 @@ namespace ProValAPI
             ws.SysCall("NUNTIE", ws.SysCall("XNNUMS"));
 
             // reset changes from APL default:
-            LogEvent.Log("Changing working directory: " + wsc);
-            ws.SysCall("CHDIR", wsc);
+            LogEvent.Log("Changing working directory: " + wsDir);
+            ws.SysCall("CHDIR", wsDir);
 
             // change workspace.
-            string mag = wsc + @"\" + "ProVal";
-            LogEvent.Log("Changing ProVal workspace to: " + mag);
-            ws.Exec(")LOAD " + mag);
+            string wsPath = wsDir + @"\" + "ProVal";
+            LogEvent.Log("Changing ProVal workspace to: " + wsPath);
+            ws.Exec(")LOAD " + wsPath);
 
             // Write this if we succeed.
-            object ah;
             // These lines are reached only if the load did not throw.
-            LogEvent.Log("WSID: " + (ah = ws.get_SysVariable("WSID")));
+            LogEvent.Log("WSID: " + ws.get_SysVariable("WSID"));
 
-            ah = ws.Exec("PROVER");
-            LogEvent.Log("PROVER: " + ah);
+            LogEvent.Log("PROVER: " + ws.Exec("PROVER"));
         }
 
         /// <summary>
