@@ -205,65 +205,65 @@ namespace ProValAPI
         {
             switch (p)
             {
-                case int[,] i:
+                case int[,] ints:
                 {
-                    int dim0 = i.GetUpperBound(0) + 1;
-                    int dim1 = i.GetUpperBound(1) + 1;
+                    int dim0 = ints.GetUpperBound(0) + 1;
+                    int dim1 = ints.GetUpperBound(1) + 1;
 
                     int[,] pT = new int[dim1, dim0];
 
                     for (int r = 0; r < dim0; r++)
                     {
                         for (int k = 0; k < dim1; k++)
-                            pT[k, r] = i[r, k];
+                            pT[k, r] = ints[r, k];
                     }
 
                     return pT;
                 }
 
-                case double[,] i2:
+                case double[,] doubles:
                 {
-                    int dim0 = i2.GetUpperBound(0) + 1;
-                    int dim1 = i2.GetUpperBound(1) + 1;
+                    int dim0 = doubles.GetUpperBound(0) + 1;
+                    int dim1 = doubles.GetUpperBound(1) + 1;
 
                     double[,] pT = new double[dim1, dim0];
 
                     for (int r = 0; r < dim0; r++)
                     {
                         for (int k = 0; k < dim1; k++)
-                            pT[k, r] = i2[r, k];
+                            pT[k, r] = doubles[r, k];
                     }
 
                     return pT;
                 }
 
-                case object[,] i3:
+                case object[,] objects:
                 {
-                    int dim0 = i3.GetUpperBound(0) + 1;
-                    int dim1 = i3.GetUpperBound(1) + 1;
+                    int dim0 = objects.GetUpperBound(0) + 1;
+                    int dim1 = objects.GetUpperBound(1) + 1;
 
                     object[,] pT = new object[dim1, dim0];
 
                     for (int r = 0; r < dim0; r++)
                     {
                         for (int k = 0; k < dim1; k++)
-                            pT[k, r] = i3[r, k];
+                            pT[k, r] = objects[r, k];
                     }
 
                     return pT;
                 }
 
-                case bool[,] i4:
+                case bool[,] bools:
                 {
-                    int dim0 = i4.GetUpperBound(0) + 1;
-                    int dim1 = i4.GetUpperBound(1) + 1;
+                    int dim0 = bools.GetUpperBound(0) + 1;
+                    int dim1 = bools.GetUpperBound(1) + 1;
 
                     bool[,] pT = new bool[dim1, dim0];
 
                     for (int r = 0; r < dim0; r++)
                     {
                         for (int k = 0; k < dim1; k++)
-                            pT[k, r] = i4[r, k];
+                            pT[k, r] = bools[r, k];
                     }
 
                     return pT;
