@@ -79,8 +79,7 @@ namespace ProValAPI
             object p = ws.Exec("INIGET '[API] DEBUG'");
             if (p is int i)
             {
-                const int j = 1;
-                if (j == i)
+                if (i == 1)
                 {
                     LogEvent.Log("");
                     LogEvent.Log("Debug=1");
@@ -95,8 +94,7 @@ namespace ProValAPI
             object p = ws.Exec("INIGET '[API] VISIBLE'");
             if (p is int i)
             {
-                const int j = 1;
-                if (j == i)
+                if (i == 1)
                 {
                     LogEvent.Log("Visible=1");
                     return true;
