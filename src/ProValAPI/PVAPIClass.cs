@@ -21,7 +21,7 @@ namespace ProValAPI
     {
         private static String FOLDER;   // Folder for Log
 
-        public static void Log(String logTest)
+        public static void Log(String logText)
         {
             // The folder path is built and created before it is shared, so no call sees it half
             // built; later calls reuse it.
@@ -39,7 +39,7 @@ namespace ProValAPI
             // the file is not held open between calls.
             using (System.IO.StreamWriter file = new System.IO.StreamWriter(FOLDER + @"log_" + fileName + @".txt", true))
             {
-                file.WriteLine(stamp + ":  " + logTest);
+                file.WriteLine(stamp + ":  " + logText);
             }
         }
     }
